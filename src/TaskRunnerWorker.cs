@@ -3,6 +3,7 @@ using System.Text;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Hosting;
 using System.Threading;
+using WillowMedia.Common.IO;
 using WillowMedia.Common.Mail;
 using WillowMedia.Common.TaskRunner.Common;
 

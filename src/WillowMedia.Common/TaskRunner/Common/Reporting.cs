@@ -1,0 +1,9 @@
+namespace WillowMedia.Common.TaskRunner.Common
+{
+    public enum Reporting
+    {
+        None,
+        SuccesOnly,
+        All,
+    }
+}

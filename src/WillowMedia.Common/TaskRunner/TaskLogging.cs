@@ -1,0 +1,8 @@
+namespace WillowMedia.Common.TaskRunner
+{
+    public enum TaskLogging
+    {
+        Error,
+        Information,
+    }
+}
