@@ -90,7 +90,8 @@ namespace WillowMedia.Common.TaskRunner
                     result.Succes = process.ExitCode == 0;
                     if (result.Succes == false)
                     {
-                        result.Error = error.Result.Trim().IsEmpty() ? $"Exit code {process.ExitCode}" : error.Result.Trim();
+                        var message = error.Result.Trim();
+                        result.Error = message.IsEmpty() ? $"Exit code {process.ExitCode}" : message;
                     }
                 }
             }
