@@ -142,7 +142,7 @@ public class TaskrunnerServiceConfigurationHelper
             .ClearProviders()
             .AddSerilog(new Serilog.LoggerConfiguration()
                 .ReadFrom.Configuration(configuration)
-                .CreateLogger(), dispose: false);
+                .CreateLogger(), dispose: true);
     }
 
     /// <summary>

@@ -134,10 +134,15 @@ Exit code 3
         [Fact]
         public void SerilogArgumentShowsTheHostLog()
         {
-            var (exitCode, output, _) = Run("", "FILE", "--Serilog:WriteTo:0:Name=Console");
+            var log = Guid.NewGuid() + ".log";
+            var (exitCode, output, _) = Run("", "FILE", "--Serilog:WriteTo:0:Name=Console",
+                "--Serilog:WriteTo:1:Name=File", $"--Serilog:WriteTo:1:Args:path={log}", "--Serilog:WriteTo:1:Args:buffered=true");
 
             Assert.Equal(0, exitCode);
             Assert.Contains("Application started", output);
+            // A buffered sink is written out only when the logger is disposed at the end of the run.
+            Assert.Contains("Application started", File.ReadAllText(log));
+            File.Delete(log);
         }
 
         [Theory]
