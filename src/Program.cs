@@ -166,7 +166,7 @@ public class TaskrunnerServiceConfigurationHelper
                     result.Hostname = emailConfig.Hostname;
                     // The port defaults to 25 and TLS defaults to off when the email section
                     // leaves them unset.
-                    result.Port = (int)(emailConfig.Port ?? 25);
+                    result.Port = emailConfig.Port ?? 25;
                     result.UseSSL = (emailConfig.Tls ?? false);
                     result.Username = emailConfig.Username;
                     result.Password = emailConfig.Password;
@@ -186,7 +186,7 @@ public class TaskrunnerServiceConfigurationHelper
 
                 if (inputFile != null)
                 {
-                    if (inputFile?.Exists == false)
+                    if (inputFile.Exists == false)
                     {
                         throw new FileNotFoundException(s.GetService<TaskRunner.RunArguments>()?.InputFile);
                     }
